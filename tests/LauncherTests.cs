@@ -1,12 +1,13 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using Xunit;
 
-public class LauncherTests
+public class LauncherTests : IDisposable
 {
     private readonly string dataHome = Directory.CreateTempSubdirectory("launcher-tests-").FullName;
 
     private string RuntimeRoot => Path.Combine(dataHome, "TELLAREL.RO-runtime");
+
+    public void Dispose() => Directory.Delete(dataHome, true);
 
     private Process Start(string exitCode)
     {
@@ -50,7 +51,7 @@ public class LauncherTests
         Assert.Equal(7, exitCode);
         string installDir = Assert.Single(Directory.GetDirectories(RuntimeRoot));
         string version = Path.GetFileName(installDir);
-        Assert.Matches(new Regex("^[0-9A-F]{20}$"), version);
+        Assert.Matches("^[0-9A-F]{20}$", version);
         Assert.Equal(version, File.ReadAllText(Path.Combine(installDir, ".ready")));
         Assert.True(File.Exists(Path.Combine(installDir, "TELLAREL.RO.exe")));
         Assert.Equal(installDir, output.Trim());
