@@ -76,7 +76,11 @@ public class LauncherTests : IDisposable
 
         using Process launcher = Start("0");
         Xdotool("search --sync --name ^TELLAREL.RO$");
-        Xdotool("key Return");
+        // The window is named before the dialog takes keys: press Return until it closes.
+        for (int i = 0; i < 60 && !launcher.WaitForExit(1000); i++)
+        {
+            Xdotool("key Return");
+        }
 
         Assert.Equal(1, Finish(launcher).ExitCode);
     }
