@@ -53,9 +53,9 @@ internal static class Launcher
 
                         Directory.CreateDirectory(tempDir);
 
-                        using (Stream stream =
+                        using (Stream payload =
                             Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
-                        using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Read))
+                        using (ZipArchive archive = new ZipArchive(payload, ZipArchiveMode.Read))
                         {
                             foreach (ZipArchiveEntry entry in archive.Entries)
                             {
